@@ -122,6 +122,7 @@ namespace Keysight.LORROVIK.Services.M9300
                 // own the mutex.
                 if (locked)
                     mutex?.ReleaseMutex();
+                mutex?.Dispose();
             }
         }
     }
